@@ -82,7 +82,7 @@ public class InstallAssistantTests {
         string work = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(work);
         string script = Path.Combine(work, "browser"), arguments = Path.Combine(work, "arguments");
-        File.WriteAllText(script, "#!/bin/sh\necho \"$@\" > '" + arguments + "'\n");
+        File.WriteAllText(script, "#!/bin/sh\necho \"$@\" > '" + arguments + ".part' && mv '" + arguments + ".part' '" + arguments + "'\n");
         Process.Start("chmod", "+x " + script).WaitForExit();
         string appPath = @"Software\Microsoft\Windows\CurrentVersion\App Paths\" + exe;
         using (RegistryKey key = Registry.CurrentUser.CreateSubKey(appPath)) key.SetValue("", script);
